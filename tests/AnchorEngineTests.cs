@@ -90,8 +90,9 @@ namespace AnchorTool.Tests
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
                 Assert.Equal("No active 3D Scene (.ics) found.", AnchorEngine.MoveAnchor(new DropContext(), AnchorPositionMode.PartCenter3D, AnchorOrientationMode.KeepCurrent).Message);
                 var noPart = DropContext.Resolve(new DragDropHook(_app, null, null, null), "TEST");
-                Assert.False(AnchorEngine.MoveAnchor(noPart, AnchorPositionMode.PartCenter3D, AnchorOrientationMode.KeepCurrent).Success);
-                Assert.Equal("Please drop onto a Part or select a Part first.", AnchorEngine.MoveAnchor(noPart, AnchorPositionMode.PartCenter3D, AnchorOrientationMode.KeepCurrent).Message);
+                var res = AnchorEngine.MoveAnchor(noPart, AnchorPositionMode.PartCenter3D, AnchorOrientationMode.KeepCurrent);
+                Assert.False(res.Success);
+                Assert.Equal("Please drop onto a Part or select a Part first.", res.Message);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("ja-JP");
                 Assert.Equal("パーツの上にドロップするか、先にパーツを選択してください。", AnchorEngine.MoveAnchor(noPart, AnchorPositionMode.PartCenter3D, AnchorOrientationMode.KeepCurrent).Message);
                 Assert.Equal(0, _doc.UndoOpened);
