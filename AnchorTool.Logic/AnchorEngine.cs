@@ -77,7 +77,7 @@ namespace AnchorTool.Logic
 
             // This copy is taken before anything changes. It is both the reference for the "moved"
             // checks and the value restored at the end.
-            ZMathMatrix zOrigToParentBackup = ((IZMathMatrix)zOldToParent).Copy();
+            ZMathMatrix zOrigToParentBackup = zOldToParent.Copy();
 
             Mat4 m44OldToParent, m44OldToGlobal, m44OldAnchor, m44OldPosition;
             Mat4.TryRead(zOldToParent,   out m44OldToParent);
@@ -216,7 +216,7 @@ namespace AnchorTool.Logic
                 ZMathMatrix zMatAfterAnchor = sceneElem.GetTransformToParent();
                 // SetAnchorTransform is expected to leave the part where it is. A null matrix or
                 // any element differing by more than 1e-5 from the backup counts as moved.
-                bool stillMoved = zMatAfterAnchor == null || !((IZMathMatrix)zMatAfterAnchor).IsEqual(zOrigToParentBackup, 1e-5);
+                bool stillMoved = zMatAfterAnchor == null || !zMatAfterAnchor.IsEqual(zOrigToParentBackup, 1e-5);
                 AnchorLog.Write(Tag, "  After SetAnchorTransform: partMoved=" + stillMoved);
 
                 // もしイベント状況などでパーツが動いた場合のみの予備的なバックアップ処理
@@ -229,7 +229,7 @@ namespace AnchorTool.Logic
                     sceneElem.SetPositionTransform(zNewAnchorWorld);
 
                     ZMathMatrix zMatAfterPos = sceneElem.GetTransformToParent();
-                    bool stillMoved2 = zMatAfterPos == null || !((IZMathMatrix)zMatAfterPos).IsEqual(zOrigToParentBackup, 1e-5);
+                    bool stillMoved2 = zMatAfterPos == null || !zMatAfterPos.IsEqual(zOrigToParentBackup, 1e-5);
                     AnchorLog.Write(Tag, "  After SetPositionTransform(toParent*newAnchor): stillMoved=" + stillMoved2);
 
                     if (stillMoved2)
@@ -320,7 +320,7 @@ namespace AnchorTool.Logic
                 if (selArr == null)
                 {
                     selArr = new ZArrayClass();
-                    ((IZArray)selArr).AddElement(elem);
+                    selArr.AddElement(elem);
                 }
 
                 try
@@ -359,7 +359,7 @@ namespace AnchorTool.Logic
                 IZBodyVertex bodyVertex = body as IZBodyVertex;
                 if (body != null && bodyVertex != null)
                 {
-                    System.Array vertexIds = ((IZBody)body).GetVertexIds() as System.Array;
+                    System.Array vertexIds = body.GetVertexIds() as System.Array;
                     if (vertexIds != null && vertexIds.Length > 0)
                     {
                         bool found = false;
@@ -441,9 +441,9 @@ namespace AnchorTool.Logic
                 ZBody body = part.GetBody(true);
                 if (body != null)
                 {
-                    if (TryExtractBoxBounds(((IZBody)body).GetTightBoundingBox(), out minPt, out maxPt))
+                    if (TryExtractBoxBounds(body.GetTightBoundingBox(), out minPt, out maxPt))
                         return true;
-                    if (TryExtractBoxBounds(((IZBody)body).GetBoundingBox(), out minPt, out maxPt))
+                    if (TryExtractBoxBounds(body.GetBoundingBox(), out minPt, out maxPt))
                         return true;
                 }
             }
@@ -529,7 +529,7 @@ namespace AnchorTool.Logic
                 int outId = 0;
                 ZMathVector outCurvUV = null;
 
-                ((IZBody)body).FindClosestToPoint(mPt, ref dist, ref outPt, ref outType, ref outId, ref outCurvUV);
+                body.FindClosestToPoint(mPt, ref dist, ref outPt, ref outType, ref outId, ref outCurvUV);
 
                 if (outPt != null)
                 {
@@ -621,7 +621,7 @@ namespace AnchorTool.Logic
 
             try
             {
-                System.Array faceIds = ((IZBody)body).GetFaceIds() as System.Array;
+                System.Array faceIds = body.GetFaceIds() as System.Array;
                 if (faceIds == null) return -1;
 
                 foreach (object fidObj in faceIds)

@@ -41,27 +41,27 @@ namespace AnchorTool.Logic
                     // property. A throw on any axis moves on to the next form, so coordinates from
                     // a failed form can stay set while HasHitPoint is false. Consumers must check
                     // the flag, not the values.
-                    ctx.Hit.DropX = (double)Convert.ToDouble(d.HitPointX(1));
-                    ctx.Hit.DropY = (double)Convert.ToDouble(d.HitPointY(1));
-                    ctx.Hit.DropZ = (double)Convert.ToDouble(d.HitPointZ(1));
+                    ctx.Hit.DropX = Convert.ToDouble(d.HitPointX(1));
+                    ctx.Hit.DropY = Convert.ToDouble(d.HitPointY(1));
+                    ctx.Hit.DropZ = Convert.ToDouble(d.HitPointZ(1));
                     ctx.Hit.HasHitPoint = true;
                 }
                 catch
                 {
                     try
                     {
-                        ctx.Hit.DropX = (double)Convert.ToDouble(d.HitPointX(0));
-                        ctx.Hit.DropY = (double)Convert.ToDouble(d.HitPointY(0));
-                        ctx.Hit.DropZ = (double)Convert.ToDouble(d.HitPointZ(0));
+                        ctx.Hit.DropX = Convert.ToDouble(d.HitPointX(0));
+                        ctx.Hit.DropY = Convert.ToDouble(d.HitPointY(0));
+                        ctx.Hit.DropZ = Convert.ToDouble(d.HitPointZ(0));
                         ctx.Hit.HasHitPoint = true;
                     }
                     catch
                     {
                         try
                         {
-                            ctx.Hit.DropX = (double)Convert.ToDouble(d.HitPointX);
-                            ctx.Hit.DropY = (double)Convert.ToDouble(d.HitPointY);
-                            ctx.Hit.DropZ = (double)Convert.ToDouble(d.HitPointZ);
+                            ctx.Hit.DropX = Convert.ToDouble(d.HitPointX);
+                            ctx.Hit.DropY = Convert.ToDouble(d.HitPointY);
+                            ctx.Hit.DropZ = Convert.ToDouble(d.HitPointZ);
                             ctx.Hit.HasHitPoint = true;
                         }
                         catch { }
@@ -71,9 +71,9 @@ namespace AnchorTool.Logic
                 // Normal
                 try
                 {
-                    ctx.Hit.Nx = (double)Convert.ToDouble(d.HitNormalX(1));
-                    ctx.Hit.Ny = (double)Convert.ToDouble(d.HitNormalY(1));
-                    ctx.Hit.Nz = (double)Convert.ToDouble(d.HitNormalZ(1));
+                    ctx.Hit.Nx = Convert.ToDouble(d.HitNormalX(1));
+                    ctx.Hit.Ny = Convert.ToDouble(d.HitNormalY(1));
+                    ctx.Hit.Nz = Convert.ToDouble(d.HitNormalZ(1));
                     // Squared length above 1e-8 means length above 1e-4. A zero vector counts as
                     // no normal; (0,0,1) gives 1 and passes.
                     ctx.Hit.HasHitNormal = (ctx.Hit.Nx * ctx.Hit.Nx + ctx.Hit.Ny * ctx.Hit.Ny + ctx.Hit.Nz * ctx.Hit.Nz) > 1e-8;
@@ -82,18 +82,18 @@ namespace AnchorTool.Logic
                 {
                     try
                     {
-                        ctx.Hit.Nx = (double)Convert.ToDouble(d.HitNormalX(0));
-                        ctx.Hit.Ny = (double)Convert.ToDouble(d.HitNormalY(0));
-                        ctx.Hit.Nz = (double)Convert.ToDouble(d.HitNormalZ(0));
+                        ctx.Hit.Nx = Convert.ToDouble(d.HitNormalX(0));
+                        ctx.Hit.Ny = Convert.ToDouble(d.HitNormalY(0));
+                        ctx.Hit.Nz = Convert.ToDouble(d.HitNormalZ(0));
                         ctx.Hit.HasHitNormal = (ctx.Hit.Nx * ctx.Hit.Nx + ctx.Hit.Ny * ctx.Hit.Ny + ctx.Hit.Nz * ctx.Hit.Nz) > 1e-8;
                     }
                     catch
                     {
                         try
                         {
-                            ctx.Hit.Nx = (double)Convert.ToDouble(d.HitNormalX);
-                            ctx.Hit.Ny = (double)Convert.ToDouble(d.HitNormalY);
-                            ctx.Hit.Nz = (double)Convert.ToDouble(d.HitNormalZ);
+                            ctx.Hit.Nx = Convert.ToDouble(d.HitNormalX);
+                            ctx.Hit.Ny = Convert.ToDouble(d.HitNormalY);
+                            ctx.Hit.Nz = Convert.ToDouble(d.HitNormalZ);
                             ctx.Hit.HasHitNormal = (ctx.Hit.Nx * ctx.Hit.Nx + ctx.Hit.Ny * ctx.Hit.Ny + ctx.Hit.Nz * ctx.Hit.Nz) > 1e-8;
                         }
                         catch { }
