@@ -15,7 +15,7 @@ namespace AnchorTool.Host
         private static readonly object Gate = new object();
         private static ILogic _logic;
         private static string _stamp;
-        private static bool _resolver;
+        private static bool _resolverInstalled;
 
         // Where Logic lives. The env var lets a dev point straight at the build output (skips the copy),
         // else the install location — LocalAppData so a per-user install needs no UAC.
@@ -76,8 +76,8 @@ namespace AnchorTool.Host
         private static void InstallResolver()
         {
             // The handler is added once per AppDomain. The flag is only touched under Gate.
-            if (_resolver) return;
-            _resolver = true;
+            if (_resolverInstalled) return;
+            _resolverInstalled = true;
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
                 var name = new AssemblyName(e.Name).Name;

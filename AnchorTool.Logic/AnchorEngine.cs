@@ -216,23 +216,23 @@ namespace AnchorTool.Logic
                 ZMathMatrix zMatAfterAnchor = sceneElem.GetTransformToParent();
                 // SetAnchorTransform is expected to leave the part where it is. A null matrix or
                 // any element differing by more than 1e-5 from the backup counts as moved.
-                bool stillMoved = zMatAfterAnchor == null || !zMatAfterAnchor.IsEqual(zOrigToParentBackup, 1e-5);
-                AnchorLog.Write(Tag, "  After SetAnchorTransform: partMoved=" + stillMoved);
+                bool partMoved = zMatAfterAnchor == null || !zMatAfterAnchor.IsEqual(zOrigToParentBackup, 1e-5);
+                AnchorLog.Write(Tag, "  After SetAnchorTransform: partMoved=" + partMoved);
 
                 // もしイベント状況などでパーツが動いた場合のみの予備的なバックアップ処理
-                if (stillMoved)
+                if (partMoved)
                 {
                     // The position is set to oldToParent × newAnchor, which expresses the new
                     // anchor frame in parent coordinates so the part's geometry stays put.
                     Mat4 m44NewAnchorFinal = Mat4.Mul(m44OldToParent, m44TargetAnchorLocal);
-                    ZMathMatrix zNewAnchorWorld = m44NewAnchorFinal.ToZMathMatrix(mathUtil);
-                    sceneElem.SetPositionTransform(zNewAnchorWorld);
+                    ZMathMatrix zNewAnchorInParent = m44NewAnchorFinal.ToZMathMatrix(mathUtil);
+                    sceneElem.SetPositionTransform(zNewAnchorInParent);
 
                     ZMathMatrix zMatAfterPos = sceneElem.GetTransformToParent();
-                    bool stillMoved2 = zMatAfterPos == null || !zMatAfterPos.IsEqual(zOrigToParentBackup, 1e-5);
-                    AnchorLog.Write(Tag, "  After SetPositionTransform(toParent*newAnchor): stillMoved=" + stillMoved2);
+                    bool stillMoved = zMatAfterPos == null || !zMatAfterPos.IsEqual(zOrigToParentBackup, 1e-5);
+                    AnchorLog.Write(Tag, "  After SetPositionTransform(toParent*newAnchor): stillMoved=" + stillMoved);
 
-                    if (stillMoved2)
+                    if (stillMoved)
                     {
                         // If the part still differs, the original placement is written back
                         // directly, so the part never ends up displaced.

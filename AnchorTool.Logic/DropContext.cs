@@ -106,7 +106,7 @@ namespace AnchorTool.Logic
                     dynamic hit = d.HitTreeShape;
                     if (hit != null)
                     {
-                        ctx.Hit.EyePartShape = hit.Shape;
+                        ctx.Hit.HitPartShape = hit.Shape;
                     }
                 }
                 catch { }

@@ -106,6 +106,6 @@ namespace AnchorTool.Logic
         public double Nx, Ny, Nz = 1.0;
         public bool HasHitPoint, HasHitNormal, HasHitPart;
         public object DragDropHook;
-        public object EyePartShape;
+        public object HitPartShape;
     }
 }
