@@ -257,7 +257,7 @@ namespace AnchorTool.Logic
                     if (sel != null && zElem != null)
                     {
                         sel.RemoveAllFromSelection();
-                        // Existing code comment: keeps the part selected in part selection mode.
+                        // Keeps the part selected in part selection mode.
                         sel.SelectionFilterType = (eZSelectionType)64;
                         sel.AddElementToSelection(zElem, false);
                     }

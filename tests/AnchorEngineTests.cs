@@ -9,7 +9,7 @@ using Xunit;
 namespace AnchorTool.Tests
 {
     /// <summary>
-    /// J10: MoveAnchor on a 100×50×20 mm box turned 30° about Z and moved to (200, 0, 0) mm.
+    /// MoveAnchor on a 100×50×20 mm box turned 30° about Z and moved to (200, 0, 0) mm.
     /// </summary>
     public class AnchorEngineTests
     {

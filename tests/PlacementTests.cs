@@ -10,7 +10,7 @@ using Xunit;
 namespace AnchorTool.Tests
 {
     /// <summary>
-    /// J1–J9, J11, J12: the handlers called by name with a hook, as IronCAD calls them, on a 100×50×20 mm box at
+    /// The handlers called by name with a hook, as IronCAD calls them, on a 100×50×20 mm box at
     /// the origin. Logic comes from a copy of its build in LogicDir.
     /// </summary>
     public class PlacementTests
